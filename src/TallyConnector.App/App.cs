@@ -9,6 +9,7 @@ namespace TallyConnector.App
 {
     public partial class App : System.Windows.Application
     {
+        public const string VERSION = Meta.Version;
         public static TallyConnector.Core.Engine Engine { get; private set; } = null!;
         /// <summary>Where the database, settings and logs live.</summary>
         public static string Home { get; private set; } = "";

@@ -126,5 +126,19 @@ namespace TallyConnector.Core.Tests
             await Synced(engine);
             Assert.NotEqual(before, engine.Companies().Single(r => r.Key == key).LastSync.At);
         }
+
+        [Fact]
+        public async Task TheLoopSyncsEverythingOnceTheIntervalHasPassed()
+        {
+            var (world, engine, key, tenantId) = await LinkedAsync();
+            using var _ = world;
+            var before = engine.Companies().Single(r => r.Key == key).LastSync.At;
+            var due = DateTime.UtcNow.AddMinutes(-61).ToString("o");
+            engine.SaveSettings(s => { s.SyncEveryMin = 60; s.LastAutoSyncAt = due; });
+
+            engine.Start();
+            await World.Until(() => engine.Companies().Single(r => r.Key == key).LastSync.At != before);
+            Assert.NotEqual(due, new Engine(world.Home, l => { }).Settings.LastAutoSyncAt);
+        }
     }
 }

@@ -59,7 +59,7 @@ namespace TallyConnector.Core.Cloud
         public void Unlink(string key)
         {
             if (!Links.TryGetValue(key, out var link)) return;
-            Links.Remove(key);
+            lock (Links) Links.Remove(key);
             Save();
             _engine.Note("info", link.TallyName + " disconnected from Cashflow OS.");
         }

@@ -93,7 +93,7 @@ namespace TallyConnector.App
             if (removeData && Directory.Exists(HomeDir)) Directory.Delete(HomeDir, true);
             // A running exe cannot delete itself: a helper does it once this one has exited.
             Process.Start(new ProcessStartInfo("powershell.exe",
-                $"-NoProfile -WindowStyle Hidden -Command \"Start-Sleep 3; Remove-Item -Recurse -Force -LiteralPath '{InstallDir}'\"")
+                $"-NoProfile -WindowStyle Hidden -Command \"Start-Sleep 3; Remove-Item -Recurse -Force -LiteralPath '{InstallDir.Replace("'", "''")}'\"")
             { UseShellExecute = false, CreateNoWindow = true });
         }
 
@@ -103,6 +103,7 @@ namespace TallyConnector.App
         /// </summary>
         public static async Task ApplyUpdateAsync(string exe, string version, Func<Task> beforeReplace, Action rollback)
         {
+            App.Log($"{DateTime.UtcNow:o} INFO updating to {version}");
             await beforeReplace();
             if (File.Exists(OldExe)) File.Delete(OldExe);
             File.Move(InstalledExe, OldExe);   // a running exe may be renamed, not overwritten

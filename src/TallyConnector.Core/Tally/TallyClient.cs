@@ -166,7 +166,7 @@ namespace TallyConnector.Core.Tally
                 var response = await Http.PostAsync($"http://{_host}:{_port}/", content);
                 text = await response.Content.ReadAsStringAsync();
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is UriFormatException)
             {
                 throw new TallyException($"Nothing answers at {_host}:{_port}");
             }

@@ -220,7 +220,7 @@ namespace TallyConnector.Core
                     {
                         var error = await Tally().ImportAsync(company.Name, voucher);
                         await api.ReportAsync(link.ApiKey, id, error);
-                        var what = $"{voucher.Type} {voucher.Number} of {voucher.Date}".Replace("  ", " ");
+                        var what = $"{voucher.Type} {voucher.Number} of {voucher.Date}";
                         if (error == null) Note("ok", $"{company.Name}: {what} from Cashflow OS created in Tally.");
                         else Note("error", $"{company.Name}: Tally rejected {what} from Cashflow OS. {error}");
                     }

@@ -94,7 +94,7 @@ namespace TallyConnector.Core.Cloud
             _pairing = view;
             _pairingStop = stop;
             _engine.Changed();
-            _ = PollAsync(() => Api.PairStatusAsync(view.Code), s => view.Status = s, e => view.Error = e, view.ExpiresAt, stop.Token);
+            _ = PollAsync(view, () => Api.PairStatusAsync(view.Code), stop.Token);
         }
 
         public PairingView PairingViewNow() => _pairing;
@@ -121,7 +121,7 @@ namespace TallyConnector.Core.Cloud
             _phoneStop = stop;
             _engine.Changed();
             var id = (string)answer["id"];
-            _ = PollAsync(() => Api.PhoneStatusAsync(id), s => view.Status = s, e => view.Error = e, view.ExpiresAt, stop.Token);
+            _ = PollAsync(view, () => Api.PhoneStatusAsync(id), stop.Token);
         }
 
         public PhoneView PhoneViewNow() => _phone;
@@ -146,15 +146,15 @@ namespace TallyConnector.Core.Cloud
         }
 
         // Asks until the server approves or the request expires; approval signs the Account in.
-        private async Task PollAsync(Func<Task<JObject>> ask, Action<string> status, Action<string> error, string expiresAt, CancellationToken stop)
+        private async Task PollAsync(SignInView view, Func<Task<JObject>> ask, CancellationToken stop)
         {
             while (true)
             {
                 try { await Task.Delay(PollEvery, stop); }
                 catch (OperationCanceledException) { return; }
-                if (DateTimeOffset.TryParse(expiresAt, out var expires) && expires < DateTimeOffset.UtcNow)
+                if (DateTimeOffset.TryParse(view.ExpiresAt, out var expires) && expires < DateTimeOffset.UtcNow)
                 {
-                    status("expired");
+                    view.Status = "expired";
                     _engine.Changed();
                     return;
                 }
@@ -162,22 +162,22 @@ namespace TallyConnector.Core.Cloud
                 {
                     var answer = await ask();
                     if (stop.IsCancellationRequested) return;
-                    error(null);
+                    view.Error = null;
                     var now = (string)answer["status"];
                     if (now == "approved")
                     {
-                        status(now);
+                        view.Status = now;
                         _engine.Account.SignIn((string)answer["token"], (string)answer["who"], (string)answer["phone"]);
                         return;
                     }
                     if (now == "expired")
                     {
-                        status(now);
+                        view.Status = now;
                         _engine.Changed();
                         return;
                     }
                 }
-                catch (ApiException e) { error(e.Message); }
+                catch (ApiException e) { view.Error = e.Message; }
                 _engine.Changed();
             }
         }

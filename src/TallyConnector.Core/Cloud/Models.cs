@@ -46,25 +46,28 @@ namespace TallyConnector.Core.Cloud
         public string LastUploadAt { get; set; }
     }
 
-    /// <summary>A QR sign-in in progress.</summary>
-    public sealed class PairingView
+    /// <summary>A sign-in waiting for the phone.</summary>
+    public abstract class SignInView
     {
         public string Status { get; set; }   // pending | approved | expired
-        public string Code { get; set; }
-        public string QrText { get; set; }
         public string ExpiresAt { get; set; }
+        /// <summary>The last poll's failure, if it failed.</summary>
         public string Error { get; set; }
     }
 
-    /// <summary>A phone (SMS) sign-in in progress.</summary>
-    public sealed class PhoneView
+    /// <summary>A QR sign-in in progress.</summary>
+    public sealed class PairingView : SignInView
     {
-        public string Status { get; set; }   // pending | approved | expired
+        public string Code { get; set; }
+        public string QrText { get; set; }
+    }
+
+    /// <summary>A phone (SMS) sign-in in progress.</summary>
+    public sealed class PhoneView : SignInView
+    {
         public string Phone { get; set; }
         public string To { get; set; }
         public string QrText { get; set; }
         public string Whatsapp { get; set; }
-        public string ExpiresAt { get; set; }
-        public string Error { get; set; }
     }
 }

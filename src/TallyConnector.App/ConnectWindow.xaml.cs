@@ -283,6 +283,7 @@ namespace TallyConnector.App
                 cc.With(t => { (t.Child as TextBlock).VerticalAlignment = VerticalAlignment.Center; });
                 row.Children.Add(cc);
                 _phoneBox ??= new TextBox { Width = 220, Text = "" };
+                (_phoneBox.Parent as Panel)?.Children.Remove(_phoneBox);   // still in the last render's row
                 row.Children.Add(_phoneBox);
                 form.Children.Add(row);
                 Body.Children.Add(form);

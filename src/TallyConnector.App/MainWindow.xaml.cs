@@ -25,6 +25,8 @@ public partial class MainWindow
     private bool _dirty;
     private bool _connectingAll;
     private DateTime _companiesTriedAt = DateTime.MinValue;
+    // The settings page's boxes outlive its redraws, so what is typed stays until Save.
+    private TextBox _serverBox, _hostBox, _portBox, _everyBox;
 
     public MainWindow(Engine engine)
     {
@@ -63,6 +65,7 @@ public partial class MainWindow
     private void Nav_Click(object sender, RoutedEventArgs e)
     {
         _tab = sender == NavCompanies ? "companies" : sender == NavActivity ? "activity" : "settings";
+        _serverBox = _hostBox = _portBox = _everyBox = null;
         Render();
     }
 
@@ -819,7 +822,8 @@ public partial class MainWindow
                 Tx(signed.Phone ?? "", "Micro"), Btn("Sign out", async () =>
                 {
                     if (MessageBox.Show(this, "Sign out of Cashflow OS on this PC?\n\nConnected companies keep syncing with their own keys. To connect another company you will scan the QR code again.", "Tally Connector", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-                    await _engine.Account.SignOutAsync();
+                    try { await _engine.Account.SignOutAsync(); }
+                    catch (Exception e) { MessageBox.Show(this, e.Message, "Tally Connector", MessageBoxButton.OK, MessageBoxImage.Warning); }
                     Render();
                 }, danger: true));
         else if (account.NeedsSignIn)
@@ -827,12 +831,12 @@ public partial class MainWindow
         else
             acct = Row(Tx("Not signed in", null, B("Muted")), Btn("Scan to sign in", () => SignIn(), dark: true));
 
-        var server = new TextBox { Text = _engine.Cloud.Server, Width = 320 };
+        var server = Kept(ref _serverBox, _engine.Cloud.Server, 320);
         Page.Children.Add(Section("CASHFLOW OS ACCOUNT",
             Field(account.SignedIn ? "Signed in" : "Account",
                 account.SignedIn ? "This PC stays linked: connect companies without scanning again" : "Scan once with the Cashflow OS app — this PC stays linked",
                 acct),
-            Field("Server", "Change only if asked to", Row(server, Btn("Save", () => _engine.SaveSettings(x => x.CashflowServer = Engine.IsDefaultServer(server.Text) ? null : server.Text.Trim()))))));
+            Field("Server", "Change only if asked to", Row(server, Btn("Save", () => { _engine.SaveSettings(x => x.CashflowServer = Engine.IsDefaultServer(server.Text) ? null : server.Text.Trim()); _serverBox = null; })))));
 
         // Connected companies, each with its own link: send now, disconnect,
         // and whether vouchers may be written into Tally.
@@ -885,16 +889,16 @@ public partial class MainWindow
         }
         Page.Children.Add(Section("CONNECTED COMPANIES", Field("Companies", "Only these are read from Tally and sent", rows)));
 
-        var host = new TextBox { Text = s.TallyHost, Width = 190 };
-        var port = new TextBox { Text = s.TallyPort.ToString(), Width = 84 };
-        var every = new TextBox { Text = s.SyncEveryMin.ToString(CultureInfo.InvariantCulture), Width = 84 };
+        var host = Kept(ref _hostBox, s.TallyHost, 190);
+        var port = Kept(ref _portBox, s.TallyPort.ToString(), 84);
+        var every = Kept(ref _everyBox, s.SyncEveryMin.ToString(CultureInfo.InvariantCulture), 84);
         Page.Children.Add(Section("TALLY",
-            Field("Address", "This computer is 127.0.0.1", Row(host, Tx("Port", "Micro"), port, Btn("Save", () => _engine.SaveSettings(x =>
+            Field("Address", "This computer is 127.0.0.1", Row(host, Tx("Port", "Micro"), port, Btn("Save", () => { _engine.SaveSettings(x =>
             {
                 x.TallyHost = host.Text;
                 x.TallyPort = int.TryParse(port.Text, out var p) ? p : 0;
-            })))),
-            Field("Sync every", "Minutes; 0 = only when you press Sync now", Row(every, Tx("minutes", "Micro"), Btn("Save", () => _engine.SaveSettings(x => x.SyncEveryMin = double.TryParse(every.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : 60))))));
+            }); _hostBox = _portBox = null; }))),
+            Field("Sync every", "Minutes; 0 = only when you press Sync now", Row(every, Tx("minutes", "Micro"), Btn("Save", () => { _engine.SaveSettings(x => x.SyncEveryMin = double.TryParse(every.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : 60); _everyBox = null; })))));
 
         var autostart = new CheckBox { Style = S("Switch"), IsChecked = s.Autostart, IsEnabled = WindowsInstall.IsInstalledCopy, HorizontalAlignment = HorizontalAlignment.Left };
         autostart.Click += (_, _) =>
@@ -928,6 +932,12 @@ public partial class MainWindow
             Field("Version 1.13.2", updates, check),
             Field("Saved data", "A full copy of your books — keep it private", Row(Tx(_engine.Home, "Micro"), Btn("Open folder", OpenFolder))),
             Field("Stop Tally Connector", "Until you open it again or restart Windows", quit)));
+    }
+
+    private static TextBox Kept(ref TextBox box, string saved, double width)
+    {
+        (box?.Parent as Panel)?.Children.Remove(box);   // still in the last redraw's row
+        return box ??= new TextBox { Text = saved, Width = width };
     }
 
     private void OpenFolder() => Process.Start(new ProcessStartInfo("explorer.exe", _engine.Home) { UseShellExecute = true });

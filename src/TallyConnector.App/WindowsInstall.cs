@@ -107,7 +107,17 @@ namespace TallyConnector.App
             await beforeReplace();
             if (File.Exists(OldExe)) File.Delete(OldExe);
             File.Move(InstalledExe, OldExe);   // a running exe may be renamed, not overwritten
-            File.Copy(exe, InstalledExe, true);
+            try { File.Copy(exe, InstalledExe, true); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                // The shortcut, autostart and uninstall entry all name the installed exe: put it back.
+                if (File.Exists(InstalledExe)) File.Delete(InstalledExe);
+                File.Move(OldExe, InstalledExe);
+                rollback();
+                LaunchDetached(InstalledExe, "--background");
+                System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
+                return;
+            }
             var started = Process.Start(new ProcessStartInfo(InstalledExe, "--after-update --background")
             { UseShellExecute = false, WorkingDirectory = InstallDir });
             for (var i = 0; i < 60; i++)

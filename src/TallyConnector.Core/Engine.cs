@@ -262,7 +262,7 @@ namespace TallyConnector.Core
         {
             var open = TallyCompanies;
             List<string> keys;
-            lock (_gate) keys = open.Select(c => c.Key).Concat(_books.Keys).Concat(Cloud.Links.Keys).Distinct().ToList();
+            lock (_gate) lock (Cloud.Links) keys = open.Select(c => c.Key).Concat(_books.Keys).Concat(Cloud.Links.Keys).Distinct().ToList();
             return keys.Select(key =>
             {
                 var company = open.FirstOrDefault(c => c.Key == key);

@@ -107,20 +107,16 @@ namespace TallyConnector.App
             await beforeReplace();
             if (File.Exists(OldExe)) File.Delete(OldExe);
             File.Move(InstalledExe, OldExe);   // a running exe may be renamed, not overwritten
-            try { File.Copy(exe, InstalledExe, true); }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            Process started = null;
+            try
             {
-                // The shortcut, autostart and uninstall entry all name the installed exe: put it back.
-                if (File.Exists(InstalledExe)) File.Delete(InstalledExe);
-                File.Move(OldExe, InstalledExe);
-                rollback();
-                LaunchDetached(InstalledExe, "--background");
-                System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
-                return;
+                File.Copy(exe, InstalledExe, true);
+                started = Process.Start(new ProcessStartInfo(InstalledExe, "--after-update --background")
+                { UseShellExecute = false, WorkingDirectory = InstallDir });
             }
-            var started = Process.Start(new ProcessStartInfo(InstalledExe, "--after-update --background")
-            { UseShellExecute = false, WorkingDirectory = InstallDir });
-            for (var i = 0; i < 60; i++)
+            // A failed copy goes straight to putting the old exe back: the shortcut, autostart and uninstall entry name it.
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
+            for (var i = 0; started != null && i < 60; i++)
             {
                 if (await LocalServer.FindRunningAsync(Meta.Ports) != null)
                 {
@@ -129,7 +125,7 @@ namespace TallyConnector.App
                 }
                 await Task.Delay(500);
             }
-            try { if (!started.HasExited) started.Kill(); started.WaitForExit(5000); }
+            try { if (started?.HasExited == false) started.Kill(); started?.WaitForExit(5000); }
             catch (InvalidOperationException) { }
             File.Delete(InstalledExe);
             File.Move(OldExe, InstalledExe);

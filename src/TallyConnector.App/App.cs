@@ -47,7 +47,7 @@ namespace TallyConnector.App
                 if (Has("--quit"))           { await StopRunningAsync(); Shutdown(); return; }
                 if (Has("--register"))
                 {
-                    try { WindowsInstall.Register(); Log($"{DateTime.UtcNow:o} INFO registered 1.13.2 at {WindowsInstall.InstalledExe}"); }
+                    try { WindowsInstall.Register(); Log($"{DateTime.UtcNow:o} INFO registered {VERSION} at {WindowsInstall.InstalledExe}"); }
                     catch (Exception ex) { Log($"{DateTime.UtcNow:o} ERROR register: {ex.Message}"); }
                     Shutdown(); return;
                 }
@@ -66,7 +66,7 @@ namespace TallyConnector.App
                         try
                         {
                             var exePath = await WindowsInstall.InstallAsync(StopRunningAsync);
-                            Log($"{DateTime.UtcNow:o} INFO installed 1.13.2 to {exePath}");
+                            Log($"{DateTime.UtcNow:o} INFO installed {VERSION} to {exePath}");
                             WindowsInstall.LaunchDetached(exePath, "--background");
                         }
                         catch (Exception ex) { Log($"{DateTime.UtcNow:o} ERROR install: {ex.Message}"); }
@@ -94,7 +94,7 @@ namespace TallyConnector.App
 
                 var installed = WindowsInstall.IsInstalledCopy;
                 Engine.Updater = new TallyConnector.Core.Update.Updater(
-                    Engine, "1.13.2", Path.Combine(Home, "updates"), installed,
+                    Engine, VERSION, Path.Combine(Home, "updates"), installed,
                     applyUpdate: (exe, m) => WindowsInstall.ApplyUpdateAsync(exe, m.Version,
                         beforeReplace: () =>
                         {
@@ -115,12 +115,12 @@ namespace TallyConnector.App
                 Engine.Updater.Start();
                 if (Has("--after-update"))
                 {
-                    Engine.Note("ok", "Updated to version 1.13.2.");
+                    Engine.Note("ok", $"Updated to version {VERSION}.");
                     if (Engine.Settings.FailedUpdate is not null)
                         Engine.SaveSettings(s => s.FailedUpdate = null);
                     WindowsInstall.AfterUpdateAsync();   // fire-and-forget
                 }
-                Log($"{DateTime.UtcNow:o} INFO Tally Connector 1.13.2 listening on 127.0.0.1:{_server.Port} (data in {Home})");
+                Log($"{DateTime.UtcNow:o} INFO Tally Connector {VERSION} listening on 127.0.0.1:{_server.Port} (data in {Home})");
 
                 _tray = new Tray(Engine, ShowWindow, () =>
                 {

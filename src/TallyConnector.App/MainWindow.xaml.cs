@@ -32,7 +32,7 @@ public partial class MainWindow
     {
         _engine = engine;
         InitializeComponent();
-        VersionText.Text = "Version 1.13.2";
+        VersionText.Text = "Version " + App.VERSION;
 
         _engine.OnChanged += () => _dirty = true;
         // Refresh at most a few times a second. Nothing animates, and redrawing
@@ -929,7 +929,7 @@ public partial class MainWindow
         Page.Children.Add(Section("THIS APP",
             Field("Start with Windows", "Runs in the tray at sign-in, so syncing never waits for you", autostart),
             Field("Install updates automatically", "Downloads in the background and restarts when no sync is running. Every update is signed and checked before it runs.", auto),
-            Field("Version 1.13.2", updates, check),
+            Field("Version " + App.VERSION, updates, check),
             Field("Saved data", "A full copy of your books — keep it private", Row(Tx(_engine.Home, "Micro"), Btn("Open folder", OpenFolder))),
             Field("Stop Tally Connector", "Until you open it again or restart Windows", quit)));
     }

@@ -109,7 +109,7 @@ namespace TallyConnector.App
                             try { Engine.SaveSettings(s => s.FailedUpdate = m.Version); } catch { }
                             Log($"{DateTime.UtcNow:o} ERROR update to {m.Version} did not start; rolled back");
                         }),
-                    publicKeyHex: "MCowBQYDK2VwAyEAbdInI+1qRf7i6uViKSye6r007TGTda1y/JVg987TYFk=");
+                    publicKeyBase64: "MCowBQYDK2VwAyEAbdInI+1qRf7i6uViKSye6r007TGTda1y/JVg987TYFk=");
 
                 Engine.Start();
                 Engine.Updater.Start();

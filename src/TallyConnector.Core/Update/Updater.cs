@@ -49,16 +49,16 @@ namespace TallyConnector.Core.Update
         private CancellationTokenSource _stop;
         private int _busy;
 
-        /// <param name="publicKeyHex">Base64 of the Ed25519 public key in DER form, whatever the name says.</param>
+        /// <param name="publicKeyBase64">Base64 of the Ed25519 public key in DER form.</param>
         public Updater(Engine engine, string version, string dir, bool installed,
-                       Func<string, Manifest, Task> applyUpdate, string publicKeyHex)
+                       Func<string, Manifest, Task> applyUpdate, string publicKeyBase64)
         {
             _engine = engine;
             _version = version;
             _dir = dir;
             _installed = installed;
             _applyUpdate = applyUpdate;
-            _key = (Ed25519PublicKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyHex));
+            _key = (Ed25519PublicKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyBase64));
         }
 
         public UpdateView View() => _view;

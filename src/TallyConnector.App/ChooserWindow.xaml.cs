@@ -166,8 +166,7 @@ namespace TallyConnector.App
                 row.Children.Add(chip);
             }
             var stack = new StackPanel();
-            var ttl = Tx(title, 13, FontWeights.SemiBold);
-            stack.Children.Add(ttl);
+            stack.Children.Add(Tx(title, 13, FontWeights.SemiBold));
             stack.Children.Add(Tx(sub, 11.5, c: B("Faint")));
             row.Children.Add(stack);
 

@@ -277,7 +277,7 @@ namespace TallyConnector.App
                     12.5, null, B("Muted")).With(t => t.Margin = new Thickness(0, 4, 0, 14)));
 
                 var row = new StackPanel { Orientation = Orientation.Horizontal };
-                var cc = new System.Windows.Controls.Border { Style = S("Chip"), Height = 34, CornerRadius = new CornerRadius(7),
+                var cc = new Border { Style = S("Chip"), Height = 34, CornerRadius = new CornerRadius(7),
                                          Padding = new Thickness(12, 0, 12, 0), Margin = new Thickness(0, 0, 8, 0),
                                          Child = Tx("+91", 13, FontWeights.SemiBold) };
                 cc.With(t => { (t.Child as TextBlock).VerticalAlignment = VerticalAlignment.Center; });

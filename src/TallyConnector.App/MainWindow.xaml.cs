@@ -869,16 +869,15 @@ public partial class MainWindow
             // Tally company is not a decision to make once for all.
             var writeRow = new DockPanel { Margin = new Thickness(39, 0, 0, 10) };
             var sw = new CheckBox { Style = S("Switch"), IsChecked = _engine.AllowsWrites(key), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
-            var key2 = key; var name2 = l.TallyName;
             sw.Click += (_, _) =>
             {
                 var on = sw.IsChecked == true;
-                if (on && MessageBox.Show(this, "Let Cashflow OS create vouchers in “" + name2 + "”?\n\nVouchers made in the Cashflow OS web panel will be added to this Tally company while TallyPrime is open. Tally checks each one; nothing existing is changed or deleted.", "Tally Connector", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                if (on && MessageBox.Show(this, "Let Cashflow OS create vouchers in “" + l.TallyName + "”?\n\nVouchers made in the Cashflow OS web panel will be added to this Tally company while TallyPrime is open. Tally checks each one; nothing existing is changed or deleted.", "Tally Connector", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
                     sw.IsChecked = false;
                     return;
                 }
-                _engine.SetAllowWrites(key2, on);
+                _engine.SetAllowWrites(key, on);
             };
             writeRow.Children.Add(sw);
             var label = new StackPanel();
@@ -907,7 +906,7 @@ public partial class MainWindow
             WindowsInstall.SetAutostart(autostart.IsChecked == true && WindowsInstall.IsInstalledCopy);
         };
         var auto = new CheckBox { Style = S("Switch"), IsChecked = s.AutoUpdate != false, HorizontalAlignment = HorizontalAlignment.Left };
-        auto.Click += (_, _) => _engine.SaveSettings(x => x.AutoUpdate = auto.IsChecked == true ? (bool?)null : false);
+        auto.Click += (_, _) => _engine.SaveSettings(x => x.AutoUpdate = auto.IsChecked == true ? null : false);
         var u = _engine.Updater?.View();
         var updates = u == null ? "" : u.Status switch
         {

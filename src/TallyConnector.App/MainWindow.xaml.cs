@@ -371,7 +371,7 @@ public partial class MainWindow
         }
         for (var c = 0; c < head.Length; c++) Cell(Tx(head[c], "Label"), 0, c, c == 2 ? HorizontalAlignment.Right : HorizontalAlignment.Left);
 
-        var r2 = 1;
+        var gridRow = 1;
         foreach (var row in rows.OrderBy(x => x.Cloud.Linked ? 1 : 0).ThenBy(x => x.Open ? 0 : 1).ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
         {
             table.RowDefinitions.Add(new RowDefinition());
@@ -393,7 +393,7 @@ public partial class MainWindow
                 ? (string.IsNullOrEmpty(row.Gstin) ? (row.BooksFrom != null ? "Books from " + row.BooksFrom : "") : "GSTIN " + row.Gstin)
                 : "Not open in Tally", "Micro"));
             company.Children.Add(text);
-            Cell(company, r2, 0);
+            Cell(company, gridRow, 0);
 
             UIElement chip;
             if (!linked) chip = row.Open ? Chip("Not connected", "warn") : Chip("Not connected", "idle");
@@ -416,13 +416,13 @@ public partial class MainWindow
                 var chipBox = new StackPanel();
                 chipBox.Children.Add(chip);
                 chipBox.Children.Add(new ProgressBar { Style = S("Slim"), Height = 4, Width = 120, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 7, 0, 0), Maximum = row.Progress.MonthsTotal, Value = row.Progress.MonthsDone });
-                Cell(chipBox, r2, 1);
+                Cell(chipBox, gridRow, 1);
             }
             else
             {
-                Cell(chip, r2, 1);
+                Cell(chip, gridRow, 1);
             }
-            Cell(Tx(linked && row.LastSync != null ? N(row.LastSync.Vouchers) : "—", "Num", linked ? null : B("Dim"), null, FontWeights.SemiBold), r2, 2, HorizontalAlignment.Right);
+            Cell(Tx(linked && row.LastSync != null ? N(row.LastSync.Vouchers) : "—", "Num", linked ? null : B("Dim"), null, FontWeights.SemiBold), gridRow, 2, HorizontalAlignment.Right);
 
             // connected cell
             var conn = new StackPanel();
@@ -457,7 +457,7 @@ public partial class MainWindow
                 else conn.Children.Add(Tx("—", null, B("Dim")));
             }
             else conn.Children.Add(Tx("—", null, B("Dim")));
-            Cell(conn, r2, 3);
+            Cell(conn, gridRow, 3);
 
             // actions
             var actions = new StackPanel { Orientation = Orientation.Horizontal };
@@ -497,8 +497,8 @@ public partial class MainWindow
                 sw.Click += (_, _) => _engine.SetPaused(key, !(sw.IsChecked == true));
                 actions.Children.Add(sw);
             }
-            Cell(actions, r2, 4, HorizontalAlignment.Right);
-            r2++;
+            Cell(actions, gridRow, 4, HorizontalAlignment.Right);
+            gridRow++;
         }
 
         if (rows.Count == 0)
@@ -567,15 +567,15 @@ public partial class MainWindow
             inner.Children.Add(disc);
             var text = new StackPanel();
             text.Children.Add(Tx(label, "Label"));
-            var l2 = Tx(value, "Big", null, 19);
-            l2.Margin = new Thickness(0, 1, 0, 0);
-            l2.TextWrapping = TextWrapping.NoWrap;
-            l2.TextTrimming = TextTrimming.CharacterEllipsis;
-            text.Children.Add(l2);
-            var l3 = Tx(sub, "Micro");
-            l3.TextWrapping = TextWrapping.NoWrap;
-            l3.TextTrimming = TextTrimming.CharacterEllipsis;
-            text.Children.Add(l3);
+            var valueText = Tx(value, "Big", null, 19);
+            valueText.Margin = new Thickness(0, 1, 0, 0);
+            valueText.TextWrapping = TextWrapping.NoWrap;
+            valueText.TextTrimming = TextTrimming.CharacterEllipsis;
+            text.Children.Add(valueText);
+            var subText = Tx(sub, "Micro");
+            subText.TextWrapping = TextWrapping.NoWrap;
+            subText.TextTrimming = TextTrimming.CharacterEllipsis;
+            text.Children.Add(subText);
             inner.Children.Add(text);
             var card = Card(inner);
             card.Margin = new Thickness(5, 0, 5, 5);

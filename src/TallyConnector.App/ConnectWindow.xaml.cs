@@ -282,9 +282,7 @@ namespace TallyConnector.App
                                          Child = Tx("+91", 13, FontWeights.SemiBold) };
                 cc.With(t => { (t.Child as TextBlock).VerticalAlignment = VerticalAlignment.Center; });
                 row.Children.Add(cc);
-                _phoneBox ??= new TextBox { Width = 220, Text = "" };
-                (_phoneBox.Parent as Panel)?.Children.Remove(_phoneBox);   // still in the last render's row
-                row.Children.Add(_phoneBox);
+                row.Children.Add(ElementExt.Kept(ref _phoneBox, "", 220));
                 form.Children.Add(row);
                 Body.Children.Add(form);
 
@@ -402,6 +400,14 @@ namespace TallyConnector.App
         {
             configure(element);
             return element;
+        }
+
+        /// <summary>A text box that outlives redraws, so what is typed stays: taken out of the last
+        /// redraw's row, or made from <paramref name="text"/> the first time.</summary>
+        public static TextBox Kept(ref TextBox box, string text, double width)
+        {
+            (box?.Parent as Panel)?.Children.Remove(box);
+            return box ??= new TextBox { Text = text, Width = width };
         }
     }
 }

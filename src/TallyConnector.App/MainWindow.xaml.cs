@@ -831,7 +831,7 @@ public partial class MainWindow
         else
             acct = Row(Tx("Not signed in", null, B("Muted")), Btn("Scan to sign in", () => SignIn(), dark: true));
 
-        var server = Kept(ref _serverBox, _engine.Cloud.Server, 320);
+        var server = ElementExt.Kept(ref _serverBox, _engine.Cloud.Server, 320);
         Page.Children.Add(Section("CASHFLOW OS ACCOUNT",
             Field(account.SignedIn ? "Signed in" : "Account",
                 account.SignedIn ? "This PC stays linked: connect companies without scanning again" : "Scan once with the Cashflow OS app — this PC stays linked",
@@ -888,9 +888,9 @@ public partial class MainWindow
         }
         Page.Children.Add(Section("CONNECTED COMPANIES", Field("Companies", "Only these are read from Tally and sent", rows)));
 
-        var host = Kept(ref _hostBox, s.TallyHost, 190);
-        var port = Kept(ref _portBox, s.TallyPort.ToString(), 84);
-        var every = Kept(ref _everyBox, s.SyncEveryMin.ToString(CultureInfo.InvariantCulture), 84);
+        var host = ElementExt.Kept(ref _hostBox, s.TallyHost, 190);
+        var port = ElementExt.Kept(ref _portBox, s.TallyPort.ToString(), 84);
+        var every = ElementExt.Kept(ref _everyBox, s.SyncEveryMin.ToString(CultureInfo.InvariantCulture), 84);
         Page.Children.Add(Section("TALLY",
             Field("Address", "This computer is 127.0.0.1", Row(host, Tx("Port", "Micro"), port, Btn("Save", () => { _engine.SaveSettings(x =>
             {
@@ -931,12 +931,6 @@ public partial class MainWindow
             Field("Version " + App.VERSION, updates, check),
             Field("Saved data", "A full copy of your books — keep it private", Row(Tx(_engine.Home, "Micro"), Btn("Open folder", OpenFolder))),
             Field("Stop Tally Connector", "Until you open it again or restart Windows", quit)));
-    }
-
-    private static TextBox Kept(ref TextBox box, string saved, double width)
-    {
-        (box?.Parent as Panel)?.Children.Remove(box);   // still in the last redraw's row
-        return box ??= new TextBox { Text = saved, Width = width };
     }
 
     private void OpenFolder() => Process.Start(new ProcessStartInfo("explorer.exe", _engine.Home) { UseShellExecute = true });
